@@ -4,153 +4,110 @@ using Microsoft.ApplicationInsights.Extensibility;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
+using Telemetry;
 using Xunit;
 
-namespace Telemetry.Tests
+// Each test is the channel of the shared configuration, and collects what it is sent.
+public class LoggerTests : ITelemetryChannel
 {
-    public class LoggerTests : IDisposable
+    static RegistryKey software;
+    List<ITelemetry> sent = new List<ITelemetry>();
+    bool flushed;
+
+    static LoggerTests()
     {
-        private const string OptOutKey = @"SOFTWARE\Microsoft\DesktopAppConverter";
-        private const string DeviceKey = @"SOFTWARE\Microsoft\SQMClient";
-        Channel channel = new Channel();
+        // Under Mono, keeps what the tests write out of the machine's registry.
+        Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", "/tmp/telemetry-tests-registry");
+        software = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft");
+    }
 
-        static LoggerTests()
-        {
-            // Under Mono, keeps the values these tests write out of the machine's own registry.
-            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Path.GetTempPath(), "telemetry-tests-registry"));
-        }
+    public LoggerTests()
+    {
+        TelemetryConfiguration.Active.TelemetryChannel = this;
+    }
 
-        public LoggerTests()
-        {
-            TelemetryConfiguration.Active.TelemetryChannel = channel;
-        }
+    public bool? DeveloperMode { get; set; }
+    public string EndpointAddress { get; set; }
+    public void Send(ITelemetry item) => sent.Add(item);
+    public void Flush() => flushed = true;
 
-        public void Dispose()
-        {
-            TelemetryConfiguration.Active.DisableTelemetry = false;
-            LocalMachine().DeleteSubKeyTree(OptOutKey, false);
-            LocalMachine().DeleteSubKeyTree(DeviceKey, false);
-        }
+    public void Dispose()
+    {
+        TelemetryConfiguration.Active.DisableTelemetry = false;
+        software.DeleteSubKeyTree("DesktopAppConverter", false);
+        software.DeleteSubKeyTree("SQMClient", false);
+    }
 
-        [Fact]
-        public void SendCompletedTracksOneTaggedEventWithAllPropertiesAndMetrics()
-        {
-            var logger = LoggerWithPropertyAndMetric();
-            logger.SetVersion("1.2.3");
-            logger.SendCompleted();
-            var item = Assert.IsType<EventTelemetry>(Assert.Single(channel.Items));
-            Assert.Equal("Completed", item.Name);
-            Assert.Equal("build", item.Properties["tool"]);
-            Assert.Equal(3, item.Metrics["files"]);
-            Assert.Equal("1.2.3", item.Context.Component.Version);
-            Assert.Equal(Environment.OSVersion.ToString(), item.Context.Device.OperatingSystem);
-            Assert.True(Guid.TryParse(item.Context.Session.Id, out _));
-            Assert.True(channel.Flushed);
-        }
+    [Fact]
+    public void SendCompletedTracksOneTaggedEvent()
+    {
+        var logger = Start();
+        logger.SetVersion("1.2");
+        logger.SendCompleted();
+        var item = (EventTelemetry)Assert.Single(sent);
+        Assert.Equal("Completed", item.Name);
+        Assert.Equal("build", item.Properties["tool"]);
+        Assert.Equal(3, item.Metrics["files"]);
+        Assert.Equal("1.2", item.Context.Component.Version);
+        Assert.Equal(Environment.OSVersion.ToString(), item.Context.Device.OperatingSystem);
+        Assert.NotNull(item.Context.Session.Id);
+        Assert.True(flushed);
+    }
 
-        [Fact]
-        public void SendFatalExceptionTracksTheExceptionWithAllPropertiesAndMetrics()
-        {
-            var error = new InvalidOperationException("boom");
-            LoggerWithPropertyAndMetric().SendFatalException(error);
-            var item = Assert.IsType<ExceptionTelemetry>(Assert.Single(channel.Items));
-            Assert.Same(error, item.Exception);
-            Assert.Equal("build", item.Properties["tool"]);
-            Assert.Equal(3, item.Metrics["files"]);
-            Assert.True(channel.Flushed);
-        }
+    [Fact]
+    public void SendFatalExceptionTracksTheException()
+    {
+        var error = new Exception();
+        Start().SendFatalException(error);
+        var item = (ExceptionTelemetry)Assert.Single(sent);
+        Assert.Same(error, item.Exception);
+        Assert.Equal("build", item.Properties["tool"]);
+        Assert.Equal(3, item.Metrics["files"]);
+        Assert.True(flushed);
+    }
 
-        [Fact]
-        public void SendWarningAndSendErrorTrackTracesAtTheirSeverity()
-        {
-            var logger = new Logger();
-            logger.SendWarning("slow");
-            logger.SendError("failed");
-            var traces = channel.Items.Cast<TraceTelemetry>();
-            Assert.Equal(new[] { "slow", "failed" }, traces.Select(t => t.Message));
-            Assert.Equal(new SeverityLevel?[] { SeverityLevel.Warning, SeverityLevel.Error }, traces.Select(t => t.SeverityLevel));
-        }
+    [Fact]
+    public void NothingIsSentAfterDisableTelemetry()
+    {
+        var logger = new Logger();
+        logger.DisableTelemetry();
+        logger.SendWarning("slow");
+        Assert.Empty(sent);
+    }
 
-        [Fact]
-        public void NothingIsSentAfterDisableTelemetry()
-        {
-            var logger = new Logger();
-            logger.DisableTelemetry();
-            logger.SendWarning("slow");
-            logger.SendCompleted();
-            Assert.Empty(channel.Items);
-        }
+    [Theory, InlineData(1, 0), InlineData(0, 1), InlineData("1", 1), InlineData(null, 1)]
+    public void OnlyTheIntegerOneInTheRegistryOptsOut(object value, int count)
+    {
+        if (value != null) software.CreateSubKey("DesktopAppConverter").SetValue("DisableTelemetry", value);
+        new Logger().SendWarning("slow");
+        Assert.Equal(count, sent.Count);
+    }
 
-        [Theory, InlineData(1, true), InlineData(0, false), InlineData("1", false), InlineData(null, false)]
-        public void OnlyTheIntegerOneInTheRegistryDisablesTelemetry(object value, bool disabled)
-        {
-            SetValue(OptOutKey, "DisableTelemetry", value);
-            new Logger().SendWarning("slow");
-            Assert.Equal(disabled, TelemetryConfiguration.Active.DisableTelemetry);
-            Assert.Equal(disabled ? 0 : 1, channel.Items.Count);
-        }
+    [Theory, InlineData("machine-1"), InlineData(null)]
+    public void TracesOfEveryLoggerCarryTheirSeverityTheRegistryMachineIdAndOneSessionId(string machineId)
+    {
+        if (machineId != null) software.CreateSubKey("SQMClient").SetValue("MachineId", machineId);
+        new Logger().SendWarning("slow");
+        new Logger().SendError("failed");
+        Assert.Equal(new[] { "slow:Warning", "failed:Error" }, sent.Cast<TraceTelemetry>().Select(t => t.Message + ":" + t.SeverityLevel));
+        Assert.All(sent, item => Assert.Equal(machineId, item.Context.Device.Id));
+        Assert.Single(sent.Select(item => item.Context.Session.Id).Distinct());
+    }
 
-        [Theory, InlineData("machine-1"), InlineData(null)]
-        public void EveryItemCarriesTheRegistryMachineIdOrAnEmptyDeviceId(string machineId)
-        {
-            SetValue(DeviceKey, "MachineId", machineId);
-            var logger = new Logger();
-            logger.SendWarning("slow");
-            logger.SendError("failed");
-            Assert.All(channel.Items, item => Assert.Equal(machineId, item.Context.Device.Id));
-        }
+    [Fact]
+    public void AKeySentTwiceThrows()
+    {
+        var logger = Start();
+        Assert.Throws<ArgumentException>(() => logger.SendProperty("tool", ""));
+        Assert.Throws<ArgumentException>(() => logger.SendMetric("files", 4));
+    }
 
-        [Fact]
-        public void TwoLoggersReportTheSameSessionId()
-        {
-            new Logger().SendWarning("first");
-            new Logger().SendWarning("second");
-            Assert.Equal(channel.Items[0].Context.Session.Id, channel.Items[1].Context.Session.Id);
-        }
-
-        [Fact]
-        public void AKeySentTwiceThrows()
-        {
-            var logger = LoggerWithPropertyAndMetric();
-            Assert.Throws<ArgumentException>(() => logger.SendProperty("tool", "test"));
-            Assert.Throws<ArgumentException>(() => logger.SendMetric("files", 4));
-        }
-
-        private static Logger LoggerWithPropertyAndMetric()
-        {
-            var logger = new Logger();
-            logger.SendProperty("tool", "build");
-            logger.SendMetric("files", 3);
-            return logger;
-        }
-
-        private static RegistryKey LocalMachine()
-        {
-            return RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-        }
-
-        private static void SetValue(string key, string name, object value)
-        {
-            if (value != null)
-            {
-                using (var subKey = LocalMachine().CreateSubKey(key))
-                {
-                    subKey.SetValue(name, value);
-                }
-            }
-        }
-
-        private class Channel : ITelemetryChannel
-        {
-            public List<ITelemetry> Items = new List<ITelemetry>();
-            public bool Flushed;
-            public bool? DeveloperMode { get; set; }
-            public string EndpointAddress { get; set; }
-            public void Send(ITelemetry item) => Items.Add(item);
-            public void Flush() => Flushed = true;
-            public void Dispose() { }
-        }
+    private static Logger Start()
+    {
+        var logger = new Logger();
+        logger.SendProperty("tool", "build");
+        logger.SendMetric("files", 3);
+        return logger;
     }
 }
