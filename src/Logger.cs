@@ -95,8 +95,8 @@ namespace Telemetry
             try
             {
                 // Reads the 64-bit registry view even from a 32-bit process.
-                var localKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-                var subKey = localKey.OpenSubKey(@"SOFTWARE\Microsoft\SQMClient");
+                using var localKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+                using var subKey = localKey.OpenSubKey(@"SOFTWARE\Microsoft\SQMClient");
                 // Any failure, such as a missing key or value, leaves the device id as an empty
                 // string.
                 result = subKey.GetValue("MachineId").ToString();
@@ -110,8 +110,8 @@ namespace Telemetry
             var result = false;
             try
             {
-                var localKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-                var subKey = localKey.OpenSubKey(@"SOFTWARE\Microsoft\DesktopAppConverter");
+                using var localKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+                using var subKey = localKey.OpenSubKey(@"SOFTWARE\Microsoft\DesktopAppConverter");
                 var value = subKey.GetValue("DisableTelemetry");
                 // Only the integer value 1 disables telemetry; any other value, or a read failure,
                 // leaves it on.
